@@ -67,6 +67,7 @@ public class TvheadendServer : IDisposable
         var request = context.Request;
         var response = context.Response;
         var form = HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd());
+        var call = request.HttpMethod + " " + request.Url.AbsolutePath;
         var name = string.Empty;
         object answer = null;
 
@@ -75,20 +76,20 @@ public class TvheadendServer : IDisposable
             response.StatusCode = 401;
             response.AddHeader("WWW-Authenticate", "Basic realm=\"tvheadend\"");
         }
-        else if (request.HttpMethod == "GET" && request.Url.AbsolutePath == "/api/channel/grid")
+        else if (call == "GET /api/channel/grid")
         {
             answer = new { entries = channels.Select(channel => new { uuid = channel.UUId, number = channel.Number, name = channel.Name }) };
         }
-        else if (request.HttpMethod == "GET" && request.Url.AbsolutePath == "/api/profile/list")
+        else if (call == "GET /api/profile/list")
         {
             answer = new { entries = Profiles.Select(profile => new { key = profile.Key, val = profile.Value }) };
         }
-        else if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/api/idnode/delete" && Profiles.TryGetValue(form["uuid"], out name))
+        else if (call == "POST /api/idnode/delete" && Profiles.TryGetValue(form["uuid"], out name))
         {
             Profiles.Remove(form["uuid"]);
             answer = new { };
         }
-        else if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/api/profile/create")
+        else if (call == "POST /api/profile/create")
         {
             var uuid = Guid.NewGuid().ToString("N");
             name = (string)serializer.Deserialize<Dictionary<string, object>>(form["conf"])["name"];
