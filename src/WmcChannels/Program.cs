@@ -90,7 +90,7 @@ internal class Program
 
         // Get the first tuner's scanned lineup: the new channels are added to this lineup.
         var lineup = tuners[0].ScannedLineup ??
-            throw new InvalidOperationException($"The scanned lineup associated with the virtual tuner cannot be resolved.");
+            throw new InvalidOperationException("The scanned lineup associated with the virtual tuner cannot be resolved.");
 
         // Disable periodic scanning and remove the existing channels.
         if (createChannels)
@@ -244,8 +244,6 @@ internal class Program
                     };
                     using var response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
-
-                    continue;
                 }
             }
         }
