@@ -204,13 +204,13 @@ internal class Program
             response.EnsureSuccessStatusCode();
 
             var document = await response.Content.ReadFromJsonAsync<JsonElement>();
-            var channels = new List<(int, string)>();
+            var channels = new List<(int Number, string Name)>();
             foreach (var entry in document.GetProperty("entries").EnumerateArray())
             {
                 channels.Add((entry.GetProperty("number").GetInt32(), entry.GetProperty("name").GetString()));
             }
 
-            return channels.OrderBy(channel => channel.Item1).ToList();
+            return channels.OrderBy(channel => channel.Number).ToList();
         }
 
         static async Task<List<(string UUId, string Name)>> GetProfilesAsync(HttpClient client)
@@ -220,7 +220,7 @@ internal class Program
             response.EnsureSuccessStatusCode();
 
             var document = await response.Content.ReadFromJsonAsync<JsonElement>();
-            var profiles = new List<(string, string)>();
+            var profiles = new List<(string UUId, string Name)>();
             foreach (var entry in document.GetProperty("entries").EnumerateArray())
             {
                 profiles.Add((entry.GetProperty("key").GetString(), entry.GetProperty("val").GetString()));
